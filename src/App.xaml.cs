@@ -1,0 +1,17 @@
+using ConnectAL;
+using ConnectAL.Interop;
+using System.Windows;
+
+namespace Interrogator
+{
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
+    public partial class App : Application
+    {
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+        }
+    }
+}
