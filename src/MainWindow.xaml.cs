@@ -440,7 +440,7 @@ namespace Interrogator
         /// Thread safety updates the progress message on the progress window.
         /// </summary>
         /// <param name="message">progress message</param>
-        private void UpdateProgressMessage(string message)
+        internal void UpdateProgressMessage(string message)
         {
             if (_progressWindow != null)
             {
@@ -866,16 +866,16 @@ namespace Interrogator
         {
 
             // IsChecked has already toggled when Click fires, so checked sets _differencesOnly to
-            // false; the shown code does not say what the control does with it.
+            // true: the control then leaves out the rows present on both sides.
             if (this._showDiffsOnlyMenuItem.IsChecked)
             {
 
-                _compareClassIdsControl._differencesOnly = false;
+                _compareClassIdsControl._differencesOnly = true;
             }
             else
             {
 
-                _compareClassIdsControl._differencesOnly = true;
+                _compareClassIdsControl._differencesOnly = false;
             }
 
         }
