@@ -12,6 +12,11 @@ namespace Interrogator
     /// </summary>
     public class ClassIdDataBase
     {
+        /// <summary>
+        /// The value of a comparison row whose class ID is on both sides.
+        /// </summary>
+        public const string Both = "Both";
+
         private static readonly Regex DefineLine = new Regex(@"^\s*#define\s+(\S+)\s+0x([0-9A-Fa-f]+)");
 
         /// <summary>
@@ -70,7 +75,7 @@ namespace Interrogator
                 string key = string.Format("0x{0:X8} {1}", id, name).TrimEnd();
                 bool onTarget = ids.Contains(id);
                 bool onOther = otherIds.Contains(id);
-                rows[key] = onTarget && onOther ? "Both" : (onTarget ? target.Name : otherName) + " only";
+                rows[key] = onTarget && onOther ? Both : (onTarget ? target.Name : otherName) + " only";
             }
             return rows;
         }

@@ -66,7 +66,7 @@ namespace Interrogator
         public void LoadData(Dictionary<string, string> rows)
         {
             _rows = rows;
-            _resultListView.ItemsSource = rows.Where(row => !_differencesOnly || row.Value != "Both").ToList();
+            _resultListView.ItemsSource = rows.Where(row => !_differencesOnly || row.Value != ClassIdDataBase.Both).ToList();
         }
 
         private void CompareTo_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -145,7 +145,7 @@ namespace Interrogator
 
         private void ShowOnlyDiffs_Click(object sender, RoutedEventArgs e)
         {
-            _differencesListView.ItemsSource = _rows.Where(row => row.Value != "Both").ToList();
+            _differencesListView.ItemsSource = _rows.Where(row => row.Value != ClassIdDataBase.Both).ToList();
             _differencesPopup.IsOpen = true;
         }
     }
