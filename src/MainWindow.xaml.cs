@@ -76,7 +76,12 @@ namespace Interrogator
         void mainWindowWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // A missing or non-boolean result (for example when DoWork threw) leaves error false,
-            // so the code falls through to AnalyseOutput instead of showing data.
+            // so the code falls through to AnalyseOutput instead of showing data; an exception
+            // from DoWork is shown first.
+            if (e.Error != null)
+            {
+                MessageBox.Show(e.Error.Message, "Interrogation Failed", MessageBoxButton.OK, MessageBoxImage.Hand);
+            }
             Object isErrorOccured = new Object();
             bool error = false;
             try
@@ -153,7 +158,7 @@ namespace Interrogator
         private void LoadConnectAL()
         {
             // Tries the default DLL search path first, then falls back to the bin folder under the
-            // machine-level BREWMP_TOOLSET variable.
+            // machine-level BREWMP_TOOLSET variable; when that is unset, the failure names the DLL.
             IntPtr ModuleHandle = Kernel32.LoadLibrary("ConnectAL.dll");
             if (ModuleHandle == IntPtr.Zero)
             {
@@ -161,15 +166,16 @@ namespace Interrogator
                 if (ModuleHandle == IntPtr.Zero)
                 {
                     string szToolsetPath = Environment.GetEnvironmentVariable("BREWMP_TOOLSET", EnvironmentVariableTarget.Machine);
-                    szToolsetPath = System.IO.Path.Combine(szToolsetPath, @"bin\ConnectAL.dll");
+                    szToolsetPath = szToolsetPath != null ? System.IO.Path.Combine(szToolsetPath, @"bin\ConnectAL.dll") : "ConnectAL.dll";
 
                     ModuleHandle = Kernel32.LoadLibrary(szToolsetPath);
                     if (ModuleHandle == IntPtr.Zero)
                     {
                         MessageBox.Show("Failed to load " + szToolsetPath + ".");
-                        // Close in the constructor does not stop construction, so the CAL startup
-                        // below still runs after a failed load.
+                        // Close in the constructor does not stop construction, so return skips
+                        // the CAL startup below after a failed load.
                         this.Close();
+                        return;
                     }
                 }
             }
@@ -217,8 +223,17 @@ namespace Interrogator
             // CAL is torn down on every close path, including Exit, which ends up here through
             // Close.
             CalFunctions.Uninitialize();
-            _targetsComboBoxUpdater.Stop();
-            _progressWindow.Close();
+            // Close can come before the timer or the progress window exist: from the
+            // constructor when CAL fails to load or start, or during Loaded for a command-line
+            // target that is not DES enabled.
+            if (_targetsComboBoxUpdater != null)
+            {
+                _targetsComboBoxUpdater.Stop();
+            }
+            if (_progressWindow != null)
+            {
+                _progressWindow.Close();
+            }
         }
         #endregion
 
@@ -298,7 +313,7 @@ namespace Interrogator
                     for (int i = 0; i < targetCount; i++)
                     {
                         // data will contain our handle indexed by i
-                        IntPtr data = new IntPtr(bufferTarget.ToInt32() + i * Marshal.SizeOf(typeof(IntPtr)));
+                        IntPtr data = new IntPtr(bufferTarget.ToInt64() + i * Marshal.SizeOf(typeof(IntPtr)));
                         UInt32 targetHandle = (UInt32)Marshal.ReadInt32(data);
                         UInt32 strLen = 0;
                         result = (int)CalFunctions.GetTargetUniqueIdentifier(targetHandle, buffer, ref strLen);
@@ -310,6 +325,7 @@ namespace Interrogator
                         else
                         {
                             MessageBox.Show("Target unique Identifier length could not be retrived.", "RC Target Enumeration Failed", MessageBoxButton.OK, MessageBoxImage.Hand);
+                            Marshal.FreeHGlobal(bufferTarget);
                             return sDescription;
                         }
 
@@ -321,6 +337,8 @@ namespace Interrogator
                         else
                         {
                             MessageBox.Show("Target unique Identifier could not be retrieved.", "RC Target Enumeration Failed", MessageBoxButton.OK, MessageBoxImage.Hand);
+                            Marshal.FreeHGlobal(buffer);
+                            Marshal.FreeHGlobal(bufferTarget);
                             return sDescription;
                         }
                         Marshal.FreeHGlobal(buffer);
@@ -360,6 +378,7 @@ namespace Interrogator
                 else
                 {
                     MessageBox.Show("Target list handles could not be retrieved.", "RC Target Enumeration Failed", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    Marshal.FreeHGlobal(bufferTarget);
                     return sDescription;
                 }
             }
@@ -416,11 +435,12 @@ namespace Interrogator
                     _isInterrogating = true;
                     Target selectedTarget = _targets[selectedTargetName];
                     // A target that is not DES enabled causes AnalyseOutput to show a message and
-                    // close the window, yet the worker is still started.
+                    // close the window, so the worker is not started.
                     if (!Target.isDesEnabled(selectedTarget, this))
                     {
                         output = "enablement";
                         AnalyseOutput(output);
+                        return;
                     }
                     mainWindowWorker.RunWorkerAsync(selectedTarget);
                 }
@@ -657,8 +677,8 @@ namespace Interrogator
         /// </summary>
         private void PopulateTargets(string target_name)
         {
-            // The dictionary is rebuilt on every poll; two targets with the same name make Add
-            // throw, and the catch below then leaves a partial list.
+            // The dictionary is rebuilt on every poll; of two targets with the same name only the
+            // first is listed.
             _targets.Clear();
 
             // retrieve the target list
@@ -679,7 +699,7 @@ namespace Interrogator
                         for (int i = 0; i < targetCount; i++)
                         {
                             // data will contain our handle indexed by i
-                            IntPtr data = new IntPtr(buffer.ToInt32() + i * Marshal.SizeOf(typeof(IntPtr)));
+                            IntPtr data = new IntPtr(buffer.ToInt64() + i * Marshal.SizeOf(typeof(IntPtr)));
                             UInt32 targetHandle = (UInt32)Marshal.ReadInt32(data);
                             if (targetHandle != 0)
                             {
@@ -694,8 +714,8 @@ namespace Interrogator
                                     result = (int)CalFunctions.GetTargetName(targetHandle, nameBuf, ref nameLen);
                                     if (result == 0)
                                     {
-                                        // If the name lookup fails targetName stays null, and Add
-                                        // with a null key throws ArgumentNullException.
+                                        // If the name lookup fails targetName stays null, and the
+                                        // target is left out of the list.
                                         targetName = Marshal.PtrToStringAnsi(nameBuf);
                                     }
                                     Marshal.FreeHGlobal(nameBuf);
@@ -713,7 +733,10 @@ namespace Interrogator
                                     {
                                         string uniqueID = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(uniqueBuf);
 
-                                        _targets.Add(targetName, new Target(targetName, targetHandle, uniqueID, this));
+                                        if (targetName != null && !_targets.ContainsKey(targetName))
+                                        {
+                                            _targets.Add(targetName, new Target(targetName, targetHandle, uniqueID, this));
+                                        }
                                     }
 
                                     Marshal.FreeHGlobal(uniqueBuf);
