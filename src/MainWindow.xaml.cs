@@ -75,19 +75,17 @@ namespace Interrogator
 
         void mainWindowWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // A missing or non-boolean result (for example when DoWork threw) leaves error false,
-            // so the code falls through to AnalyseOutput instead of showing data; an exception
-            // from DoWork is shown first.
+            // A missing or non-boolean result (for example when DoWork threw) leaves succeeded
+            // false, so the code falls through to AnalyseOutput instead of showing data; an
+            // exception from DoWork is shown first.
             if (e.Error != null)
             {
                 MessageBox.Show(e.Error.Message, "Interrogation Failed", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
-            Object isErrorOccured = new Object();
-            bool error = false;
+            bool succeeded = false;
             try
             {
-                isErrorOccured = e.Result;
-                error = (bool)isErrorOccured;
+                succeeded = (bool)e.Result;
             }
             catch (Exception)
             {
@@ -101,7 +99,7 @@ namespace Interrogator
 
             // Properties are listed only when the worker returned true and data came back; every
             // other outcome is handed to AnalyseOutput to show a message.
-            if (error && selectedTarget.InterrogationData != null && selectedTarget.InterrogationData.Count > 0)
+            if (succeeded && selectedTarget.InterrogationData != null && selectedTarget.InterrogationData.Count > 0)
             {
                 UpdateDevicePropertiesListBox(selectedTarget.InterrogationData);
                 if (_classesTabItem.Visibility == Visibility.Hidden)
