@@ -288,12 +288,12 @@ namespace Interrogator
         /// </summary>
         private string GetTargetName(string uniqueIdentifier)
         {
-            string sDescription = string.Empty;
+            string targetName = string.Empty;
             // Retrieve the target list again and store in local array.
             UInt32 targetCount = 0;
             IntPtr buffer = IntPtr.Zero;
             IntPtr bufferTarget = IntPtr.Zero;
-            string _targetIdentifier = string.Empty;
+            string targetIdentifier = string.Empty;
             // CAL calls follow a two-call pattern: the first call reports a count or length, then
             // a buffer of that size is allocated and the call repeated. A result of 0 means
             // success.
@@ -324,44 +324,44 @@ namespace Interrogator
                         {
                             MessageBox.Show("Target unique Identifier length could not be retrived.", "RC Target Enumeration Failed", MessageBoxButton.OK, MessageBoxImage.Hand);
                             Marshal.FreeHGlobal(bufferTarget);
-                            return sDescription;
+                            return targetName;
                         }
 
                         result = (int)CalFunctions.GetTargetUniqueIdentifier(targetHandle, buffer, ref strLen);
                         if (result == 0)
                         {
-                            _targetIdentifier = Marshal.PtrToStringAnsi(buffer);
+                            targetIdentifier = Marshal.PtrToStringAnsi(buffer);
                         }
                         else
                         {
                             MessageBox.Show("Target unique Identifier could not be retrieved.", "RC Target Enumeration Failed", MessageBoxButton.OK, MessageBoxImage.Hand);
                             Marshal.FreeHGlobal(buffer);
                             Marshal.FreeHGlobal(bufferTarget);
-                            return sDescription;
+                            return targetName;
                         }
                         Marshal.FreeHGlobal(buffer);
 
-                        IntPtr _nameBuffer = IntPtr.Zero;
+                        IntPtr nameBuffer = IntPtr.Zero;
                         strLen = 0;
-                        if (_targetIdentifier == uniqueIdentifier)
+                        if (targetIdentifier == uniqueIdentifier)
                         {
-                            result = (int)CalFunctions.GetTargetName(targetHandle, _nameBuffer, ref strLen);
+                            result = (int)CalFunctions.GetTargetName(targetHandle, nameBuffer, ref strLen);
 
                             if (result == 0)
                             {
                                 //allocate name
-                                _nameBuffer = Marshal.AllocHGlobal((int)(strLen) + 1);
-                                result = (int)CalFunctions.GetTargetName(targetHandle, _nameBuffer, ref strLen);
+                                nameBuffer = Marshal.AllocHGlobal((int)(strLen) + 1);
+                                result = (int)CalFunctions.GetTargetName(targetHandle, nameBuffer, ref strLen);
                                 if (result == 0)
                                 {
-                                    sDescription = Marshal.PtrToStringAnsi(_nameBuffer);
-                                    Marshal.FreeHGlobal(_nameBuffer);
+                                    targetName = Marshal.PtrToStringAnsi(nameBuffer);
+                                    Marshal.FreeHGlobal(nameBuffer);
                                     break;
                                 }
                                 else
                                 {
                                     MessageBox.Show("Target Name could not be retrieved.", "RC Target Enumeration Failed", MessageBoxButton.OK, MessageBoxImage.Hand);
-                                    Marshal.FreeHGlobal(_nameBuffer);
+                                    Marshal.FreeHGlobal(nameBuffer);
                                 }
                             }
                             else
@@ -371,19 +371,19 @@ namespace Interrogator
                         }
                     }
                     Marshal.FreeHGlobal(bufferTarget);
-                    return sDescription;
+                    return targetName;
                 }
                 else
                 {
                     MessageBox.Show("Target list handles could not be retrieved.", "RC Target Enumeration Failed", MessageBoxButton.OK, MessageBoxImage.Hand);
                     Marshal.FreeHGlobal(bufferTarget);
-                    return sDescription;
+                    return targetName;
                 }
             }
             else
             {
                 MessageBox.Show("Target list for count could not retrived.", "RC Target Enumeration Failed", MessageBoxButton.OK, MessageBoxImage.Hand);
-                return sDescription;
+                return targetName;
             }
         }
 
