@@ -808,9 +808,7 @@ namespace Interrogator
             string[] args = Environment.GetCommandLineArgs();
             if (args.Length > 1)
             {
-                string targetName = string.Empty;
-
-                targetName = GetTargetName(args[1]);
+                string targetName = GetTargetName(args[1]);
                 if (targetName != string.Empty)
                 {
                     PopulateTargets(targetName);
