@@ -44,9 +44,14 @@ namespace Interrogator
             }
         }
 
+        /// <summary>
+        /// The BMPIds folder beside the program.
+        /// </summary>
+        public static readonly string IdFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BMPIds");
+
         public static string IdFilePath(string idFileName)
         {
-            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BMPIds", idFileName + ".bid");
+            return Path.Combine(IdFolder, idFileName + ".bid");
         }
 
         /// <summary>

@@ -91,7 +91,7 @@ namespace Interrogator
             }
             else if (compareTo == CompareToItem.APILevel)
             {
-                _compareWithComboBox.ItemsSource = Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BMPIds", "APILevels"), "*.bid")
+                _compareWithComboBox.ItemsSource = Directory.GetFiles(Path.Combine(ClassIdDataBase.IdFolder, "APILevels"), "*.bid")
                     .Select(Path.GetFileNameWithoutExtension).ToList();
             }
             _compareWithComboBox.SelectedItem = selected;
